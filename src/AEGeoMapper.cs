@@ -602,7 +602,7 @@ namespace AEGeoMapperWebpart
                 searchFilter = _SearchFilter;
                 if (HttpContext.Current.Request.QueryString["filter"] != null) // pass a search filter in the URL
                     searchFilter = HttpContext.Current.Request.QueryString["filter"];
-                if ((!string.IsNullOrEmpty(_SearchFilter)) || (hasViewCombo))
+                if ((!string.IsNullOrEmpty(searchFilter)) || (hasViewCombo))
                 {
                     this.Controls.Add(new LiteralControl("<p style='background-color:#ececec; width:" + mapWidth + "; padding-left:2px; margin-top:5px; margin-bottom:1px'>"));
                     if (hasViewCombo)
@@ -618,10 +618,10 @@ namespace AEGeoMapperWebpart
                         ViewCombo.SelectedIndexChanged += new EventHandler(ViewCombo_SelectedIndexChanged);
                         this.Controls.Add(ViewCombo);
                     }
-                    if (!string.IsNullOrEmpty(_SearchFilter))
+                    if (!string.IsNullOrEmpty(searchFilter))
                     {
-                        sFilter = _SearchFilter.Split(';');
-                        sPreset = _SearchFilter.Split(';');
+                        sFilter = searchFilter.Split(';');
+                        sPreset = searchFilter.Split(';');
                         for (int x = 0; x < sFilter.Length; x++)
                         {
                             if (trace) dmp += "<li>adding Filter:" + sFilter[x];
@@ -1315,6 +1315,7 @@ namespace AEGeoMapperWebpart
 
                         for (int n = 0; n <= listNr - 1; n++)
                         {
+                            if (n > 0) { list = site.Lists[Lnames[n]]; Items = list.Items; } // overlay: pass n walks list n
                             foreach (SPListItem i in Items)
                             {
                                 if (trace) dmp += "<hr><b>ID=" + i.ID + "</b>";
