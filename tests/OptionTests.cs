@@ -1,0 +1,39 @@
+using Xunit;
+
+namespace AEGeoMapper.Tests;
+
+// Job 5: display options.
+[Collection("site")]
+public class OptionTests(Site site)
+{
+    [Fact]
+    public void OptionsShapeTheMapScript()
+    {
+        string options = "print=Print map|rightclick=Right {Title}|refresh=60|javascript=window.done=1;|styles=[{featureType:'poi'}]" +
+            "|css=.AEGM{color:red}|copyright=1|infobubbleonhover=1|centeronclick=1|zoomonclick=9";
+        string page = site.Get(site.Page("Options", "ListName=\"Places\" Options=\"" + options + "\""));
+        Assert.Contains("<a href='#' onclick='gmapPrint();'>Print map</a>", page);
+        Assert.Contains("var r = \"Right Eiffel Tower\";", page);
+        Assert.Contains("setTimeout(\"AEGMpageReloadAEGMapperCanv1();\",60000);", page);
+        Assert.Contains("window.done=1;}", page);
+        Assert.Contains(", styles:[{featureType:'poi'}]};", page);
+        Assert.Contains("<style>.AEGM{color:red} button {min-width:3em}</style>", page);
+        Assert.Contains("'mouseover', function() {", page);
+        Assert.Contains("gmMapAEGMapperCanv1.setZoom(9);", page);
+    }
+
+    [Fact]
+    public void RandomOptionShowsOneItem()
+    {
+        Assert.Single(Map.Markers(site.Get(site.Page("Random", "ListName=\"Places\" Options=\"random=1\""))));
+    }
+
+    [Fact]
+    public void CamlOptionSelectsTheItems()
+    {
+        string caml = site.Page("Caml", "ListName=\"Places\" InfoBubbleTemplate=\"{Title}\" Options=\"caml=<Where><Contains><FieldRef Name='Desc' /><Value Type='Text'>museum</Value></Contains></Where>\"");
+        Assert.Equal(new[] { "Louvre ", "Musee d'Orsay " }, Map.Bubbles(site.Get(caml)));
+        string defaultView = site.Page("DefaultView", "ListName=\"Offices\" InfoBubbleTemplate=\"{Title}\" Options=\"caml=defaultview\"");
+        Assert.Equal(new[] { "London Office ", "Berlin Office " }, Map.Bubbles(site.Get(defaultView)));
+    }
+}
