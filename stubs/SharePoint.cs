@@ -23,9 +23,9 @@ namespace Microsoft.SharePoint.Administration
 
 namespace Microsoft.SharePoint
 {
-    public enum SPFieldType { Counter, Text, Note, Number, Integer, Boolean, DateTime, Choice, Lookup, User, Calculated, URL }
-    public enum SPListTemplateType { GenericList = 100, ExternalList = 600 }
-    public enum SPViewScope { Default, Recursive, RecursiveAll, FilesOnly }
+    public enum SPFieldType { Counter, Text, Note, Number, Boolean, DateTime, Choice, Lookup, User, Calculated }
+    public enum SPListTemplateType { GenericList = 100 }
+    public enum SPViewScope { Default, Recursive }
     public enum PAGETYPE { PAGE_DISPLAYFORM }
 
     public class SPContext
@@ -52,7 +52,7 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public class SPSite : IDisposable
+    public class SPSite
     {
         readonly XElement xml;
         internal SPSite(XElement xml) { this.xml = xml; }
@@ -65,8 +65,6 @@ namespace Microsoft.SharePoint
             if (web == null) throw new FileNotFoundException("There is no Web named \"" + url + "\".");
             return new SPWeb(web);
         }
-
-        public void Dispose() { }
     }
 
     public class SPWeb : IDisposable
@@ -111,13 +109,13 @@ namespace Microsoft.SharePoint
             items = xml.Elements("Item").Select(i => new SPListItem(web, this, i)).ToList();
         }
 
-        public string Title { get; private set; }
+        internal string Title { get; private set; }
         public SPFieldCollection Fields { get; private set; }
         public SPViewCollection Views { get; private set; }
         public SPFormCollection Forms { get; private set; }
         public SPListItemCollection Items { get { return new SPListItemCollection(items); } }
         public int ItemCount { get { return items.Count; } }
-        public SPListTemplateType BaseTemplate { get { return (SPListTemplateType)((int?)xml.Attribute("Template") ?? 100); } }
+        public SPListTemplateType BaseTemplate { get { return (SPListTemplateType)((int?)xml.Attribute("Template") ?? (int)SPListTemplateType.GenericList); } }
         public SPView DefaultView { get { return Views.Default; } }
 
         // The items that the query's Where selects, in the order of its OrderBy; a query inside ViewXml counts the same.
@@ -151,8 +149,7 @@ namespace Microsoft.SharePoint
             {
                 switch (Type)
                 {
-                    case SPFieldType.Counter:
-                    case SPFieldType.Integer: return typeof(int);
+                    case SPFieldType.Counter: return typeof(int);
                     case SPFieldType.Number: return typeof(double);
                     case SPFieldType.DateTime: return typeof(DateTime);
                     case SPFieldType.Boolean: return typeof(bool);
@@ -250,7 +247,7 @@ namespace Microsoft.SharePoint
         readonly XElement xml;
         internal SPView(XElement xml) { this.xml = xml; }
 
-        public string Title { get { return (string)xml.Attribute("DisplayName"); } }
+        internal string Title { get { return (string)xml.Attribute("DisplayName"); } }
         internal bool IsDefault { get { return (bool?)xml.Attribute("DefaultView") ?? false; } }
         public string Query { get { XElement q = xml.Element("Query"); return q == null ? "" : string.Concat(q.Nodes().Select(n => n.ToString(SaveOptions.DisableFormatting))); } }
         public SPViewScope Scope { get { return (SPViewScope)Enum.Parse(typeof(SPViewScope), (string)xml.Attribute("Scope") ?? "Default"); } }

@@ -39,16 +39,12 @@ public class WebPart : Panel, INamingContainer
 
 public class WebPartDisplayMode
 {
-    public WebPartDisplayMode(string name) { Name = name; }
-    public string Name { get; private set; }
 }
 
 [AttributeUsage(AttributeTargets.Method)]
 public class ConnectionConsumerAttribute : Attribute
 {
-    public ConnectionConsumerAttribute(string displayName, string id) { DisplayName = displayName; ID = id; }
-    public string DisplayName { get; private set; }
-    public string ID { get; private set; }
+    public ConnectionConsumerAttribute(string displayName, string id) { }
 }
 
 // The page's web part manager. It keeps the parts' personalization ([Personalizable] properties that a part
@@ -56,8 +52,8 @@ public class ConnectionConsumerAttribute : Attribute
 // and gives it back to the parts on later requests once the page's controls are initialized.
 public class WebPartManager : Control
 {
-    public static readonly WebPartDisplayMode BrowseDisplayMode = new WebPartDisplayMode("Browse");
-    public static readonly WebPartDisplayMode EditDisplayMode = new WebPartDisplayMode("Edit");
+    public static readonly WebPartDisplayMode BrowseDisplayMode = new WebPartDisplayMode();
+    public static readonly WebPartDisplayMode EditDisplayMode = new WebPartDisplayMode();
 
     readonly Dictionary<WebPart, Dictionary<string, string>> loaded = new Dictionary<WebPart, Dictionary<string, string>>();
     readonly HashSet<WebPart> dirty = new HashSet<WebPart>();

@@ -25,12 +25,21 @@ public sealed class Site : IDisposable
         server.OutputDataReceived += (s, e) => { };
         server.BeginOutputReadLine();
         DateTime until = DateTime.Now.AddMinutes(4);
-        while (true)
+        try
         {
-            try { if (http.GetAsync(Url("/")).Result.StatusCode == HttpStatusCode.OK) break; }
-            catch (AggregateException) when (DateTime.Now < until && !server.HasExited) { }
-            Thread.Sleep(500);
-            Assert.False(server.HasExited, "./start stopped");
+            while (true)
+            {
+                Assert.False(server.HasExited, "./start stopped");
+                Assert.True(DateTime.Now < until, "the example site did not answer");
+                try { if (http.GetAsync(Url("/")).Result.StatusCode == HttpStatusCode.OK) break; }
+                catch (AggregateException) { }
+                Thread.Sleep(500);
+            }
+        }
+        catch
+        {
+            Dispose();
+            throw;
         }
     }
 
