@@ -23,6 +23,18 @@ public class OptionTests(Site site)
     }
 
     [Fact]
+    public void SecondPositionsAreMappedConnectedAndRouted()
+    {
+        string options = "lat2=Hub Latitude|lon2=Hub Longitude|pin2=green|infobubble2=Hub of {Title}|connect=1|routefrom=Title";
+        string page = site.Get(site.Page("Hubs", "ListName=\"Offices\" IconType=\"blue\" InfoBubbleTemplate=\"{Title}\" Options=\"" + options + "\""));
+        Assert.Equal(new[] { "51.5072,-0.1276", "51.47,-0.4543", "52.52,13.405", "52.3667,13.5033", "48.87,2.33", "48.7262,2.3652" }, Map.Markers(page));
+        Assert.Equal("Hub of London Office", Map.Bubbles(page)[1]);
+        Assert.Contains("icon: 'https://maps.google.com/mapfiles/ms/micons/green.png'", page);
+        Assert.Equal(3, page.Split("flightPath.setMap(").Length - 1);
+        Assert.Equal(2, page.Split("routePath.setMap(").Length - 1); // Berlin, London, Old Paris by Title
+    }
+
+    [Fact]
     public void RandomOptionShowsOneItem()
     {
         Assert.Single(Map.Markers(site.Get(site.Page("Random", "ListName=\"Places\" Options=\"random=1\""))));
