@@ -28,7 +28,7 @@
             DataTable table = new DataTable();
             foreach (string column in new[] { "Title", "Latitude", "Longitude", "ZoomLevel" })
                 table.Columns.Add(column);
-            table.Rows.Add(table.Columns.Cast<DataColumn>().Select(c => (object)query[c.ColumnName] ?? DBNull.Value).ToArray());
+            table.Rows.Add(table.Columns.Cast<DataColumn>().Select(c => string.IsNullOrEmpty(query[c.ColumnName]) ? DBNull.Value : (object)query[c.ColumnName]).ToArray());
             view = table.DefaultView;
         }
         public PropertyDescriptorCollection Schema { get { return ((ITypedList)view).GetItemProperties(null); } }

@@ -30,5 +30,6 @@ public class ConnectionTests(Site site)
         Assert.Contains("zoom: 12,", page);
         Assert.StartsWith("Home,", Map.Bubbles(page)[0]);
         Assert.Contains("infowindowAEGMapperCanv1.open(gmMapAEGMapperCanv1, markerAEGMapperCanv1);\n", page);
+        Assert.Empty(Map.Markers(site.Get("/?list=&Title=Nowhere&Latitude=&Longitude=3.42")));
     }
 }

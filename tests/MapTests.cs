@@ -76,6 +76,6 @@ public class MapTests(Site site)
     {
         string page = site.Get(site.Page("Kml", "ListName=\"Places\" KMLoverlay=\"https://maps.example/a.kml;b.kml\""));
         Assert.Contains("new google.maps.KmlLayer('https://maps.example/a.kml');", page);
-        Assert.Contains("new google.maps.KmlLayer('http://127.0.0.1/b.kml');", page);
+        Assert.Contains("new google.maps.KmlLayer('" + site.Url("/b.kml") + "');", page);
     }
 }
