@@ -78,6 +78,7 @@ public class WebPartManager : Control
     }
 
     string StorePath { get { return Page.Server.MapPath("~/App_Data/personalization.xml"); } }
+    XElement Store { get { return System.IO.File.Exists(StorePath) ? XElement.Load(StorePath) : new XElement("Personalization"); } }
 
     static IEnumerable<PropertyDescriptor> Personalizable(WebPart part)
     {
@@ -100,7 +101,7 @@ public class WebPartManager : Control
 
     void LoadPersonalization()
     {
-        XElement store = System.IO.File.Exists(StorePath) ? XElement.Load(StorePath) : new XElement("Personalization");
+        XElement store = Store;
         foreach (WebPart part in Parts(Page))
         {
             XElement entry = Entry(store, part);
@@ -118,7 +119,7 @@ public class WebPartManager : Control
     void SavePersonalization()
     {
         if (dirty.Count == 0) return;
-        XElement store = System.IO.File.Exists(StorePath) ? XElement.Load(StorePath) : new XElement("Personalization");
+        XElement store = Store;
         foreach (WebPart part in dirty.Where(loaded.ContainsKey))
         {
             XElement entry = Entry(store, part);
