@@ -309,6 +309,7 @@ namespace AEGeoMapperWebpart
             this.ExportMode = WebPartExportMode.All;
         }
 
+        [ThreadStatic]
         private static int mapInstanceCounter = 0;
 
         private void ReceiveField(object objField)
@@ -398,7 +399,7 @@ namespace AEGeoMapperWebpart
                 string uagent = HttpContext.Current.Request.UserAgent.ToLower();
                 string AEUA = HttpContext.Current.Request.QueryString["useragent"];
                 if (!string.IsNullOrEmpty(AEUA)) uagent = AEUA;
-                dmp += "<br>UA=" + uagent;
+                dmp += "<br>UA=" + HttpUtility.HtmlEncode(uagent);
                 if ((!uagent.Contains("chrome/")) && (!_Options.Contains("IE10=0")))
                 {
                     dmp += "<br>setting Edge Mode..";
@@ -507,7 +508,7 @@ namespace AEGeoMapperWebpart
             if (string.IsNullOrEmpty(parameter)) mapURL += "?v=3";
             else mapURL += "?" + parameter;
             if (!string.IsNullOrEmpty(_Language)) mapURL += "&language=" + _Language;
-            if (!string.IsNullOrEmpty(googleKey)) mapURL += "&key=" + googleKey;
+            if (!string.IsNullOrEmpty(googleKey)) mapURL += "&key=" + HttpUtility.UrlEncode(googleKey);
 
             // Google API script
             ClientScriptManager cs = Page.ClientScript;
@@ -885,7 +886,7 @@ namespace AEGeoMapperWebpart
             }
             int cZoom = _Zoom;
             if (HttpContext.Current.Request.QueryString["zoom"] != null)
-                cZoom = int.Parse(HttpContext.Current.Request.QueryString["zoom"]);
+                if (!int.TryParse(HttpContext.Current.Request.QueryString["zoom"], out cZoom)) cZoom = _Zoom;
             bool autoZoom = false;
             if (cZoom < 0)
             {
@@ -1094,13 +1095,13 @@ namespace AEGeoMapperWebpart
                                 SPWeb web = siteCol.OpenWeb(webURL);
                                 try
                                 {
-                                    list = web.Lists[selListName];
-                                    SPView LView = list.Views[selViewName];
+                                    SPList vList = web.Lists[selListName];
+                                    SPView LView = vList.Views[selViewName];
                                     if (trace) dmp += "<li>View Scope=" + LView.Scope;
                                     SPQuery qry = new SPQuery();
                                     qry.Query = LView.Query;
                                     qry.ViewAttributes = "Scope=\"Recursive\"";
-                                    SPListItemCollection vItems2 = list.GetItems(qry);
+                                    SPListItemCollection vItems2 = vList.GetItems(qry);
                                     ni = vItems2.Count;
                                     if (trace) dmp += "<li>View '" + selViewName + "' opened/Nbr. items=" + ni;
                                     foreach (SPListItem vItem in vItems2)
@@ -1309,6 +1310,7 @@ namespace AEGeoMapperWebpart
                         if (showRandomItem)
                         {
                             System.Random rn = new Random(DateTime.Now.Millisecond);
+                            if (ni == 0) ni = Items.Count; // no view: choose among the items
                             randItem = rn.Next(ni);
                             if (trace) dmp += "<li>Random item selected=" + randItem + " of " + ni;
                         }
@@ -2079,13 +2081,17 @@ namespace AEGeoMapperWebpart
                     }
                     catch (Exception ex0)
                     {
-                        lit = selListName + ": Sharepoint List not found!";
+                        lit = HttpUtility.HtmlEncode(selListName) + ": Sharepoint List not found!";
                         dmp += "<li>Sharepoint List not found: " + ex0.Message;
+                    }
+                    finally
+                    {
+                        if (!string.IsNullOrEmpty(siteName)) site.Dispose(); // opened here, not the context's web
                     }
                 }
                 catch (Exception ex)
                 {
-                    lit = "<br>Site not found:" + siteName + " (" + ex.Message + ")";
+                    lit = "<br>Site not found:" + HttpUtility.HtmlEncode(siteName) + " (" + HttpUtility.HtmlEncode(ex.Message) + ")";
                 }
             }
             else
@@ -2227,7 +2233,7 @@ namespace AEGeoMapperWebpart
                     ImgOnNewLine += "  gmMap?? = new google.maps.Map(document.getElementById('" + mapID + "'), myOptions);\n";
                     if (autoZoom) ImgOnNewLine += "  var bounds = new google.maps.LatLngBounds();\n";
                     if (filterZoom)
-                        ImgOnNewLine += "  codeAddress??('" + tbox[centerFilter].Text + "');\n";
+                        ImgOnNewLine += "  codeAddress??('" + HttpUtility.JavaScriptStringEncode(tbox[centerFilter].Text) + "');\n";
                     if (string.IsNullOrEmpty(_IconDirectory))
                         PixPath = "https://maps.google.com/mapfiles/ms/micons";
                     else
@@ -2268,11 +2274,11 @@ namespace AEGeoMapperWebpart
                                 ImgOnNewLine += "  var infowindow?? = new google.maps.InfoWindow({content: \"<div class=AEGMinfobubble style='" + popupsizex + " overflow:auto'>\" + s + \"</div>\",maxWidth:" + popupsizey + disHide + "});\n";
                             ImgOnNewLine += "  infowindow??.open(gmMap??, marker??);\n";
                         }
-                        if ((addLine) && (n % 2 == 0)) // draw line from point to point
+                        if ((addLine) && (n % 2 == 0) && (n + 1 < addedPoints)) // draw line from point to point
                         {
                             ImgOnNewLine += "    var flightPlanCoordinates = [\n";
-                            ImgOnNewLine += "      new google.maps.LatLng(" + TipArray[n].ToString() + "," + PinArray[n].ToString() + "),\n";
-                            ImgOnNewLine += "      new google.maps.LatLng(" + TipArray[n + 1].ToString() + "," + PinArray[n + 1].ToString() + ")\n";
+                            ImgOnNewLine += "      new google.maps.LatLng(" + TipArray[n].ToString().Replace(",", ".") + "," + PinArray[n].ToString().Replace(",", ".") + "),\n";
+                            ImgOnNewLine += "      new google.maps.LatLng(" + TipArray[n + 1].ToString().Replace(",", ".") + "," + PinArray[n + 1].ToString().Replace(",", ".") + ")\n";
                             ImgOnNewLine += "    ];\n";
                             ImgOnNewLine += "    var flightPath = new google.maps.Polyline({\n";
                             ImgOnNewLine += "      path: flightPlanCoordinates,\n";
@@ -2291,8 +2297,8 @@ namespace AEGeoMapperWebpart
                             string[] v = routeArray[i2].ToString().Split('|');
                             string[] v2 = routeArray[i2 + 1].ToString().Split('|');
                             ImgOnNewLine += "    var routeCoordinates = [\n";
-                            ImgOnNewLine += "      new google.maps.LatLng(" + v[1].ToString() + "," + v[2].ToString() + "),\n";
-                            ImgOnNewLine += "      new google.maps.LatLng(" + v2[1].ToString() + "," + v2[2].ToString() + ")\n";
+                            ImgOnNewLine += "      new google.maps.LatLng(" + v[1].ToString().Replace(",", ".") + "," + v[2].ToString().Replace(",", ".") + "),\n";
+                            ImgOnNewLine += "      new google.maps.LatLng(" + v2[1].ToString().Replace(",", ".") + "," + v2[2].ToString().Replace(",", ".") + ")\n";
                             ImgOnNewLine += "    ];\n";
                             ImgOnNewLine += "    var routePath = new google.maps.Polyline({\n";
                             ImgOnNewLine += "      path: routeCoordinates,\n";
@@ -2321,7 +2327,7 @@ namespace AEGeoMapperWebpart
                             ImgOnNewLine += "  google.maps.event.addListener(kmlLayer" + (kmls.Length - 1) + ", 'status_changed', function () {\n";
                             ImgOnNewLine += "    google.maps.event.addListenerOnce(gmMap??, 'zoom_changed', function () {\n";
                             ImgOnNewLine += "      gmMap??.setZoom(" + cZoom + ");\n";
-                            ImgOnNewLine += "      gmMap??.setCenter(new google.maps.LatLng(" + centerLat + "," + centerLon + "));\n";
+                            ImgOnNewLine += "      gmMap??.setCenter(new google.maps.LatLng(" + centerLat.ToString().Replace(",", ".") + "," + centerLon.ToString().Replace(",", ".") + "));\n";
                             ImgOnNewLine += "    });\n";
                             ImgOnNewLine += "  });\n";
                         }

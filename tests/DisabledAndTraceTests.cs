@@ -19,6 +19,7 @@ public class DisabledAndTraceTests(Site site)
         string trace = "<ul style='font:8pt Consolas;color:black;background-color:#ffffcc;padding-left:1.5em;clear:both'><li><b>OnInit</b>";
         Assert.Contains(trace, site.Get("/?aetrace=1"));
         Assert.Contains("<li>SP Version=16|Build=10337", site.Get("/?aetrace=1"));
+        Assert.Contains("<br>UA=R&amp;D<br>", site.Get("/?aetrace=1&useragent=R%26D"));
         Assert.Contains(trace, site.Get(site.Page("Trace", "ListName=\"Places\" Options=\"trace=1\"")));
         Assert.DoesNotContain(trace, site.Get("/"));
     }

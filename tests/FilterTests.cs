@@ -76,4 +76,14 @@ public class FilterTests(Site site)
         Assert.Contains("<span>Title:&nbsp;</span><input type=\"text\"", page);
         Assert.Equal(new[] { "Eiffel Tower " }, Map.Bubbles(site.PostBack(path, page, (Map.TextBoxName(page), "eiffel"))));
     }
+
+    [Fact]
+    public void CenterFilterGeocodesTheTypedAddress()
+    {
+        string path = site.Page("Geocode", "ListName=\"Places\" SearchFilter=\"$Address\"");
+        string page = site.Get(path);
+        string found = site.PostBack(path, page, (Map.TextBoxName(page), "Quai d'Orsay, Paris"));
+        Assert.Equal(5, Map.Markers(found).Count);
+        Assert.Contains("codeAddressAEGMapperCanv1('Quai d\\u0027Orsay, Paris');", found);
+    }
 }

@@ -18,6 +18,7 @@ public class MapTests(Site site)
         Assert.Contains("labelContent: 'Museum'", page);
         Assert.Contains("fitBounds (bounds)", page);
         Assert.Contains("push(FullScreenControl(gmMapAEGMapperCanv1))", page);
+        Assert.Contains("&key=my+key' type='text/javascript'>", site.Get("/?googlekey=my%20key"));
     }
 
     [Fact]
@@ -35,6 +36,8 @@ public class MapTests(Site site)
     {
         Assert.Contains("NoSuchList: Sharepoint List not found!", site.Get("/?list=NoSuchList"));
         Assert.Contains("Site not found:NoSuchSite", site.Get("/?site=NoSuchSite"));
+        Assert.Contains("R&amp;D: Sharepoint List not found!", site.Get("/?list=R%26D"));
+        Assert.Contains("Site not found:R&amp;D (There is no Web named &quot;/R&amp;D&quot;.)", site.Get("/?site=R%26D"));
         Assert.Contains("Please configure the web part.", site.Get(site.Page("Unconfigured", "")));
         Assert.Equal(new[] { "45.764,4.8357" }, Map.Markers(site.Get("/?site=emea&list=Depots&filter=Title")));
     }

@@ -32,6 +32,16 @@ public class OptionTests(Site site)
         Assert.Contains("icon: 'https://maps.google.com/mapfiles/ms/micons/green.png'", page);
         Assert.Equal(3, page.Split("flightPath.setMap(").Length - 1);
         Assert.Equal(2, page.Split("routePath.setMap(").Length - 1); // Berlin, London, Old Paris by Title
+
+        // five points, on a site whose culture writes a decimal comma: two lines, the fifth point stands alone
+        string path = site.Page("German", "ListName=\"Places\" Options=\"connect=1|routefrom=Title\"");
+        File.WriteAllText(site.Folder + path, File.ReadAllText(site.Folder + path).Replace("<%@ Page Language=\"C#\"", "<%@ Page Language=\"C#\" Culture=\"de-DE\""));
+        page = site.Get(path);
+        Assert.Equal(5, Map.Markers(page).Count);
+        Assert.Equal(2, page.Split("flightPath.setMap(").Length - 1);
+        Assert.Contains("new google.maps.LatLng(48.8584,2.2945),", page);
+        Assert.Contains("new google.maps.LatLng(48.8606,2.3376)\n", page);
+        Assert.DoesNotContain("new google.maps.LatLng(48,", page);
     }
 
     [Fact]

@@ -18,6 +18,7 @@ public sealed class Site : IDisposable
 
     public Site()
     {
+        http.DefaultRequestHeaders.Add("User-Agent", "Mozilla/5.0"); // as a browser sends
         CopyFolder(Path.Combine(Root, "example"), Folder);
         File.Delete(StorePath);
         port = FreePortPair().ToString();
