@@ -859,11 +859,11 @@ namespace AEGeoMapperWebpart
             int addedPoints = 0;
             string TextArray = "";
             string FileArray = "";
-            ArrayList TipArray = new ArrayList();
-            ArrayList PinArray = new ArrayList();
+            ArrayList LatArray = new ArrayList();
+            ArrayList LonArray = new ArrayList();
             ArrayList PixArray = new ArrayList();
-            ArrayList PtArray = new ArrayList();
-            ArrayList OctArray = new ArrayList();
+            ArrayList TipArray = new ArrayList();
+            ArrayList ToolTipArray = new ArrayList();
             ArrayList MrkArray = new ArrayList();
             ArrayList RtArray = new ArrayList();
             double centerLat = 0.0, centerLon = 0.0;
@@ -965,12 +965,12 @@ namespace AEGeoMapperWebpart
                                 case "Latitude":
                                     lat = Convert.ToDouble(myDRV.Row[i]);
                                     centerLat = lat;
-                                    TipArray.Add(lat);
+                                    LatArray.Add(lat);
                                     if (trace) dmp += "<li>Lat=" + lat;
                                     break;
                                 case "Longitude":
                                     lon = Convert.ToDouble(myDRV.Row[i]);
-                                    PinArray.Add(lon);
+                                    LonArray.Add(lon);
                                     centerLon = lon;
                                     if (trace) dmp += "<li>Lon=" + lon;
                                     break;
@@ -1031,13 +1031,13 @@ namespace AEGeoMapperWebpart
                     {
                         if (string.IsNullOrEmpty(listName))
                         {
-                            PtArray.Add(jsStringCheck(tTemplate));
+                            TipArray.Add(jsStringCheck(tTemplate));
                         }
                         else
                         {
-                            PtArray.Add("");
+                            TipArray.Add("");
                         }
-                        OctArray.Add("");
+                        ToolTipArray.Add("");
                         PixArray.Add(tIconType);
                         if ((infoBoxText == "") && (tColumn != infoBoxColumn))
                             infoBoxText = tColumn;
@@ -1921,15 +1921,15 @@ namespace AEGeoMapperWebpart
                                                 if (trace) dmp += "<li>check Duplicates";
                                                 for (int aa = 0; aa < addedPoints; aa++)
                                                 {
-                                                    double difLat = lat - (double)TipArray[aa];
-                                                    double difLon = lon - (double)PinArray[aa];
+                                                    double difLat = lat - (double)LatArray[aa];
+                                                    double difLon = lon - (double)LonArray[aa];
                                                     if (trace) dmp += "<li>checking " + aa + ":" + difLat + "|" + difLon;
                                                     if ((Math.Abs(difLat) < 5E-07) && (Math.Abs(difLon) < 5E-07))
                                                     {
-                                                        if ((string)PtArray[aa] != "")
-                                                            PtArray[aa] += "<hr>";
-                                                        PtArray[aa] += infoBubble;
-                                                        OctArray[aa] += infoTip;
+                                                        if ((string)TipArray[aa] != "")
+                                                            TipArray[aa] += "<hr>";
+                                                        TipArray[aa] += infoBubble;
+                                                        ToolTipArray[aa] += infoTip;
                                                         dupFound = true;
                                                         if (trace) dmp += " ..duplicate";
                                                         break;
@@ -1958,10 +1958,10 @@ namespace AEGeoMapperWebpart
                                                         continue;
                                                     }
                                                 }
-                                                TipArray.Add(lat);
-                                                PinArray.Add(lon);
-                                                PtArray.Add(infoBubble);
-                                                OctArray.Add(infoTip);
+                                                LatArray.Add(lat);
+                                                LonArray.Add(lon);
+                                                TipArray.Add(infoBubble);
+                                                ToolTipArray.Add(infoTip);
                                                 PixArray.Add(iconName);
                                                 MrkArray.Add(marker.Replace("'", ""));
                                                 if (!string.IsNullOrEmpty(infoBubbleRightclick))
@@ -1991,10 +1991,10 @@ namespace AEGeoMapperWebpart
                                                     {
                                                         if (hasLon2)
                                                         {
-                                                            TipArray.Add(lat2);
-                                                            PinArray.Add(lon2);
-                                                            PtArray.Add(infoBubble2);
-                                                            OctArray.Add(infoTip);
+                                                            LatArray.Add(lat2);
+                                                            LonArray.Add(lon2);
+                                                            TipArray.Add(infoBubble2);
+                                                            ToolTipArray.Add(infoTip);
                                                             PixArray.Add(pin2);
                                                             MrkArray.Add(marker.Replace("'", ""));
                                                             RtArray.Add(infoBubbleRightclick);
@@ -2244,12 +2244,12 @@ namespace AEGeoMapperWebpart
                     for (int n = 0; n < addedPoints; n++)
                     {
                         if (trace) dmp += "<br>Adding marker " + n;
-                        ImgOnNewLine += "\n  var point = new google.maps.LatLng(" + TipArray[n].ToString().Replace(",", ".") + "," + PinArray[n].ToString().Replace(",", ".") + ");\n";
+                        ImgOnNewLine += "\n  var point = new google.maps.LatLng(" + LatArray[n].ToString().Replace(",", ".") + "," + LonArray[n].ToString().Replace(",", ".") + ");\n";
                         if (autoZoom) ImgOnNewLine += "  bounds.extend(point);\n";
-                        if (trace) dmp += "<br>TipArray=" + PtArray.Count;
-                        ImgOnNewLine += "  var s = \"" + PtArray[n] + "\";\n";
-                        if (trace) dmp += "<br>ToeArray=" + OctArray.Count;
-                        ImgOnNewLine += "  var t = \"" + OctArray[n] + "\";\n";
+                        if (trace) dmp += "<br>TipArray=" + TipArray.Count;
+                        ImgOnNewLine += "  var s = \"" + TipArray[n] + "\";\n";
+                        if (trace) dmp += "<br>ToeArray=" + ToolTipArray.Count;
+                        ImgOnNewLine += "  var t = \"" + ToolTipArray[n] + "\";\n";
                         if (!string.IsNullOrEmpty(rightClick))
                             ImgOnNewLine += "  var r = \"" + RtArray[n] + "\";\n";
                         else
@@ -2277,8 +2277,8 @@ namespace AEGeoMapperWebpart
                         if ((addLine) && (n % 2 == 0) && (n + 1 < addedPoints)) // draw line from point to point
                         {
                             ImgOnNewLine += "    var flightPlanCoordinates = [\n";
-                            ImgOnNewLine += "      new google.maps.LatLng(" + TipArray[n].ToString().Replace(",", ".") + "," + PinArray[n].ToString().Replace(",", ".") + "),\n";
-                            ImgOnNewLine += "      new google.maps.LatLng(" + TipArray[n + 1].ToString().Replace(",", ".") + "," + PinArray[n + 1].ToString().Replace(",", ".") + ")\n";
+                            ImgOnNewLine += "      new google.maps.LatLng(" + LatArray[n].ToString().Replace(",", ".") + "," + LonArray[n].ToString().Replace(",", ".") + "),\n";
+                            ImgOnNewLine += "      new google.maps.LatLng(" + LatArray[n + 1].ToString().Replace(",", ".") + "," + LonArray[n + 1].ToString().Replace(",", ".") + ")\n";
                             ImgOnNewLine += "    ];\n";
                             ImgOnNewLine += "    var flightPath = new google.maps.Polyline({\n";
                             ImgOnNewLine += "      path: flightPlanCoordinates,\n";
