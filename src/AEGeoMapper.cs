@@ -445,54 +445,54 @@ namespace AEGeoMapperWebpart
             if (string.IsNullOrEmpty(googleKey)) googleKey = ConfigurationSettings.AppSettings["AE_GoogleMapsKey"];
 
             // Options
-            foreach (string w in _Options.Split('|'))
+            foreach (string option in _Options.Split('|'))
             {
-                string v = w, key2 = "";
-                int pos = v.IndexOf("=");
+                string key = option, value = "";
+                int pos = key.IndexOf("=");
                 if (pos > 0)
                 {
-                    key2 = v.Substring(pos + 1);
-                    v = v.Substring(0, pos);
+                    value = key.Substring(pos + 1);
+                    key = key.Substring(0, pos);
                 }
-                switch(v.ToLower())
+                switch(key.ToLower())
                 {
-                    case "random": showRandomItem = (key2 == "1"); break;
-                    case "infobubbleonhover": infoBubbleOnHover = (key2 == "1"); break;
-                    case "infobubbleclose": infoBubbleClose = (key2 != "0"); break;
-                    case "infobubbledisablepan": infoBubbleDisablePan = (key2 == "1"); break;
-                    case "centeronclick": centerOnClick = (key2 == "1"); break;
-                    case "zoomonclick": zoomOnClick = key2; break;
-                    case "zoom": int.TryParse(key2, out zoomCenterFilter); break;
-                    case "radius": int.TryParse(key2, out radius); break;
-                    case "filterbutton": sCaption = key2; break;
-                    case "copyright": suppressCopyright = (key2 == "0"); break;
-                    case "popupwidth": popupWidth = key2; break;
-                    case "popupheight": popupHeight = key2; break;
-                    case "lat2": latitude2 = key2; break;
-                    case "lon2": longitude2 = key2; break;
-                    case "pin2": pin2 = key2; break;
-                    case "infobubble2": infoBubble2Template = key2; break;
-                    case "connect": connectFromTo = key2; break;
-                    case "suppressempty": suppressIfEmpty = (key2 == "1"); break;
-                    case "javascript": javaScript = key2; break;
-                    case "sessionstate": useSessionState = (key2 == "1"); break;
-                    case "print": printButton = key2; break;
-                    case "rightclick": rightClick = key2; break;
-                    case "routefrom": routeFromColumn = key2; break;
-                    case "routeto": routeToColumn = key2; break;
-                    case "refresh": int.TryParse(key2, out pageReload); break;
-                    case "caml": customCaml = key2; break;
-                    case "parameter": parameter = key2; break;
-                    case "key": googleKey = key2; break;
-                    case "styles": mapStyles = key2; break;
-                    case "clickhandler": customClickHandler = key2; break;
-                    case "css": cssStyle = key2; break;
+                    case "random": showRandomItem = (value == "1"); break;
+                    case "infobubbleonhover": infoBubbleOnHover = (value == "1"); break;
+                    case "infobubbleclose": infoBubbleClose = (value != "0"); break;
+                    case "infobubbledisablepan": infoBubbleDisablePan = (value == "1"); break;
+                    case "centeronclick": centerOnClick = (value == "1"); break;
+                    case "zoomonclick": zoomOnClick = value; break;
+                    case "zoom": int.TryParse(value, out zoomCenterFilter); break;
+                    case "radius": int.TryParse(value, out radius); break;
+                    case "filterbutton": sCaption = value; break;
+                    case "copyright": suppressCopyright = (value == "0"); break;
+                    case "popupwidth": popupWidth = value; break;
+                    case "popupheight": popupHeight = value; break;
+                    case "lat2": latitude2 = value; break;
+                    case "lon2": longitude2 = value; break;
+                    case "pin2": pin2 = value; break;
+                    case "infobubble2": infoBubble2Template = value; break;
+                    case "connect": connectFromTo = value; break;
+                    case "suppressempty": suppressIfEmpty = (value == "1"); break;
+                    case "javascript": javaScript = value; break;
+                    case "sessionstate": useSessionState = (value == "1"); break;
+                    case "print": printButton = value; break;
+                    case "rightclick": rightClick = value; break;
+                    case "routefrom": routeFromColumn = value; break;
+                    case "routeto": routeToColumn = value; break;
+                    case "refresh": int.TryParse(value, out pageReload); break;
+                    case "caml": customCaml = value; break;
+                    case "parameter": parameter = value; break;
+                    case "key": googleKey = value; break;
+                    case "styles": mapStyles = value; break;
+                    case "clickhandler": customClickHandler = value; break;
+                    case "css": cssStyle = value; break;
                     case "trace":
-                        trace = (key2 == "1");
-                        fulltrace = (key2 == "2");
+                        trace = (value == "1");
+                        fulltrace = (value == "2");
                         break;
                 }
-                dmp += "<li>Option " + v + "=" + key2;
+                dmp += "<li>Option " + key + "=" + value;
             }
             if (fulltrace) trace = true;
 
