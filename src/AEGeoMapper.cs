@@ -1575,7 +1575,7 @@ namespace AEGeoMapperWebpart
                                                 int p2 = tFieldName.IndexOf("}");
                                                 string sLeft = "";
                                                 string sRight = "";
-                                                bool AsImg = false;
+                                                bool asPercent = false;
                                                 if ((p >= 0) && (p2 >= 0))
                                                 {
                                                     sLeft = tFieldName.Substring(0, p);
@@ -1584,7 +1584,7 @@ namespace AEGeoMapperWebpart
                                                     if (tFieldName.EndsWith("/%"))
                                                     {
                                                         tFieldName = tFieldName.Substring(0, tFieldName.Length - 2);
-                                                        AsImg = true;
+                                                        asPercent = true;
                                                     }
                                                     if (trace) dmp += "<li>" + sLeft.Replace("<", "&lt;").Replace(">", "&gt;") + "|" + tFieldName + "|" + sRight.Replace("<", "&lt;").Replace(">", "&gt;");
                                                 }
@@ -1700,7 +1700,7 @@ namespace AEGeoMapperWebpart
                                                                 }
                                                             }
                                                         }
-                                                        if (AsImg)
+                                                        if (asPercent)
                                                         {
                                                             double fV = Double.Parse(fVal);
                                                             fVal = String.Format("{0:0%}", fV);
