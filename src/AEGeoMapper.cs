@@ -1361,7 +1361,7 @@ namespace AEGeoMapperWebpart
                                                         }
                                                         else if (i.Fields[cFilter].Type == SPFieldType.Lookup)
                                                         {
-                                                            comboVal = comboVal = comboVal.Substring(comboVal.IndexOf(";#") + 2);
+                                                            comboVal = comboVal.Substring(comboVal.IndexOf(";#") + 2);
                                                         }
                                                         if (trace) dmp += " " + comboVal;
                                                         bool alreadyInList = false;
@@ -1401,7 +1401,7 @@ namespace AEGeoMapperWebpart
                                                         }
                                                         else if (i.Fields[cFilter].Type == SPFieldType.Lookup)
                                                         {
-                                                            cpval = cpval = cpval.Substring(cpval.IndexOf(";#") + 2);
+                                                            cpval = cpval.Substring(cpval.IndexOf(";#") + 2);
                                                         }
                                                         if (cpval != sPreset[f]) pmatch = false;
                                                         if (trace) dmp += "<li>Preset Filter:" + cFilter + "=" + sPreset[f] + ":" + cpval + "=" + pmatch;
@@ -2297,8 +2297,8 @@ namespace AEGeoMapperWebpart
                             string[] v = routeArray[i2].ToString().Split('|');
                             string[] v2 = routeArray[i2 + 1].ToString().Split('|');
                             ImgOnNewLine += "    var routeCoordinates = [\n";
-                            ImgOnNewLine += "      new google.maps.LatLng(" + v[1].ToString().Replace(",", ".") + "," + v[2].ToString().Replace(",", ".") + "),\n";
-                            ImgOnNewLine += "      new google.maps.LatLng(" + v2[1].ToString().Replace(",", ".") + "," + v2[2].ToString().Replace(",", ".") + ")\n";
+                            ImgOnNewLine += "      new google.maps.LatLng(" + v[1].Replace(",", ".") + "," + v[2].Replace(",", ".") + "),\n";
+                            ImgOnNewLine += "      new google.maps.LatLng(" + v2[1].Replace(",", ".") + "," + v2[2].Replace(",", ".") + ")\n";
                             ImgOnNewLine += "    ];\n";
                             ImgOnNewLine += "    var routePath = new google.maps.Polyline({\n";
                             ImgOnNewLine += "      path: routeCoordinates,\n";
