@@ -1091,8 +1091,7 @@ namespace AEGeoMapperWebpart
                             if (selViewName == "all") selViewName = "";
                             if (selViewName != "")
                             {
-                                string webURL = site.ServerRelativeUrl;
-                                SPWeb web = siteCol.OpenWeb(webURL);
+                                SPWeb web = siteCol.OpenWeb(site.ServerRelativeUrl);
                                 try
                                 {
                                     SPList vList = web.Lists[selListName];
