@@ -2125,95 +2125,95 @@ namespace AEGeoMapperWebpart
                     if (_InfoBubbleHeight > 0) popupsizex = "height:" + _InfoBubbleHeight + "px;";
                     if (_InfoBubbleWidth > 0) popupsizex += "width:" + _InfoBubbleWidth + "px;";
                     else popupsizey = "225";
-                    string ImgOnNewLine = "\n";
+                    string mapScript = "\n";
                     string PixPath = "";
                     string infobubbleEvent = "click";
                     if (infoBubbleOnHover) infobubbleEvent = "mouseover";
                     string disHide = "";
                     if (infoBubbleDisablePan) disHide = ",disableAutoPan: true";
-                    ImgOnNewLine += "<script type='text/javascript'>\n";
-                    ImgOnNewLine += "var Tex?? = new Array();\n" + TextArray;
-                    ImgOnNewLine += "var Ref?? = new Array();\n" + FileArray;
+                    mapScript += "<script type='text/javascript'>\n";
+                    mapScript += "var Tex?? = new Array();\n" + TextArray;
+                    mapScript += "var Ref?? = new Array();\n" + FileArray;
                     bool filterZoom = (centerFilter >= 0) && (!string.IsNullOrEmpty(tbox[centerFilter].Text));
                     if (filterZoom) // auto-center & zoom
                     {
-                        ImgOnNewLine += "function codeAddress??(address) {\n";
-                        ImgOnNewLine += "  if (geocoder??) {\n";
-                        ImgOnNewLine += "    geocoder??.geocode( { 'address': address},\n";
-                        ImgOnNewLine += "      function(results, status) {\n";
-                        ImgOnNewLine += "        if (status == google.maps.GeocoderStatus.OK) {\n";
-                        ImgOnNewLine += "          gmMap??.setCenter(results[0].geometry.location);\n";
-                        ImgOnNewLine += "          var circleOptions = {strokeColor:'#FF0000',strokeOpacity:0.8,strokeWeight:2,fillColor:'#FF0000',fillOpacity:0.35,map:gmMap??,center:results[0].geometry.location,radius:" + radius + "};\n";
-                        ImgOnNewLine += "          var circle = new google.maps.Circle(circleOptions);\n";
-                        ImgOnNewLine += "        } else {\n";
-                        ImgOnNewLine += "          alert(address + ' not found for the following reason: ' + status);\n";
-                        ImgOnNewLine += "        }\n";
-                        ImgOnNewLine += "      }\n";
-                        ImgOnNewLine += "    )\n";
-                        ImgOnNewLine += "  }\n";
-                        ImgOnNewLine += "}\n";
+                        mapScript += "function codeAddress??(address) {\n";
+                        mapScript += "  if (geocoder??) {\n";
+                        mapScript += "    geocoder??.geocode( { 'address': address},\n";
+                        mapScript += "      function(results, status) {\n";
+                        mapScript += "        if (status == google.maps.GeocoderStatus.OK) {\n";
+                        mapScript += "          gmMap??.setCenter(results[0].geometry.location);\n";
+                        mapScript += "          var circleOptions = {strokeColor:'#FF0000',strokeOpacity:0.8,strokeWeight:2,fillColor:'#FF0000',fillOpacity:0.35,map:gmMap??,center:results[0].geometry.location,radius:" + radius + "};\n";
+                        mapScript += "          var circle = new google.maps.Circle(circleOptions);\n";
+                        mapScript += "        } else {\n";
+                        mapScript += "          alert(address + ' not found for the following reason: ' + status);\n";
+                        mapScript += "        }\n";
+                        mapScript += "      }\n";
+                        mapScript += "    )\n";
+                        mapScript += "  }\n";
+                        mapScript += "}\n";
                     }
-                    ImgOnNewLine += "function showInfo??(n) {\n";
-                    ImgOnNewLine += "var link = '';\n";
-                    ImgOnNewLine += " if (Ref??[n]!='') link = \"<p align=right style='margin-top:0px'><a href='\" + Ref??[n] + \"' target='_blank'>open Document..</a></p>\";\n";
-                    ImgOnNewLine += " " + boxID + ".innerHTML = Tex??[n] + link;\n";
-                    ImgOnNewLine += "}\n";
-                    ImgOnNewLine += "var gmMap??;\n";
+                    mapScript += "function showInfo??(n) {\n";
+                    mapScript += "var link = '';\n";
+                    mapScript += " if (Ref??[n]!='') link = \"<p align=right style='margin-top:0px'><a href='\" + Ref??[n] + \"' target='_blank'>open Document..</a></p>\";\n";
+                    mapScript += " " + boxID + ".innerHTML = Tex??[n] + link;\n";
+                    mapScript += "}\n";
+                    mapScript += "var gmMap??;\n";
                     if (filterZoom)
-                        ImgOnNewLine += "var geocoder?? = new google.maps.Geocoder();\n";
+                        mapScript += "var geocoder?? = new google.maps.Geocoder();\n";
                     if (_InfoBubbleClose)
-                        ImgOnNewLine += "var infowindow?? = new google.maps.InfoWindow( { maxWidth:" + popupsizey + disHide + "});\n";
-                    ImgOnNewLine += "function GeoMapperInitialize??() {\n\n";
-                    ImgOnNewLine += "  function createMarker??(tip,i,markerOptions,rip) {\n";
+                        mapScript += "var infowindow?? = new google.maps.InfoWindow( { maxWidth:" + popupsizey + disHide + "});\n";
+                    mapScript += "function GeoMapperInitialize??() {\n\n";
+                    mapScript += "  function createMarker??(tip,i,markerOptions,rip) {\n";
                     if (isMarkerField)
-                        ImgOnNewLine += "    var marker?? = new MarkerWithLabel(markerOptions);\n";
+                        mapScript += "    var marker?? = new MarkerWithLabel(markerOptions);\n";
                     else
-                        ImgOnNewLine += "    var marker?? = new google.maps.Marker(markerOptions);\n";
+                        mapScript += "    var marker?? = new google.maps.Marker(markerOptions);\n";
                     if ((infoBubbleClose) && (infoBubbleOnHover))
-                        ImgOnNewLine += "    google.maps.event.addListener(marker??, 'mouseout', function() { infowindow??.close();});\n";
+                        mapScript += "    google.maps.event.addListener(marker??, 'mouseout', function() { infowindow??.close();});\n";
                     if (centerOnClick)
                     {
-                        ImgOnNewLine += "    google.maps.event.addListener(marker??, 'click', function() {\n";
-                        ImgOnNewLine += "    gmMap??.setCenter(markerOptions.position);\n";
+                        mapScript += "    google.maps.event.addListener(marker??, 'click', function() {\n";
+                        mapScript += "    gmMap??.setCenter(markerOptions.position);\n";
                         if (!string.IsNullOrEmpty(zoomOnClick))
-                            ImgOnNewLine += "    gmMap??.setZoom(" + zoomOnClick + ");\n";
-                        ImgOnNewLine += "    });\n";
+                            mapScript += "    gmMap??.setZoom(" + zoomOnClick + ");\n";
+                        mapScript += "    });\n";
                     }
-                    ImgOnNewLine += "    google.maps.event.addListener(marker??, '" + infobubbleEvent + "', function() {\n";
+                    mapScript += "    google.maps.event.addListener(marker??, '" + infobubbleEvent + "', function() {\n";
                     if (!string.IsNullOrEmpty(customClickHandler))
                     {
-                        ImgOnNewLine += customClickHandler;
+                        mapScript += customClickHandler;
                     }
                     else if (linkToNewForm)
                     {
                         if (reportLink)
-                            ImgOnNewLine += "  window.open(tip,'AEGMLink' + i,'toolbar=0,location=0,directories=0,status=0,menubar=0,scrollbars=0,resizable=1,width=" + popupWidth + ",height=" + popupHeight + ",top=90,left=90');\n";
+                            mapScript += "  window.open(tip,'AEGMLink' + i,'toolbar=0,location=0,directories=0,status=0,menubar=0,scrollbars=0,resizable=1,width=" + popupWidth + ",height=" + popupHeight + ",top=90,left=90');\n";
                         else
-                            ImgOnNewLine += "  window.navigate(tip);\n";
+                            mapScript += "  window.navigate(tip);\n";
                     }
                     else
                     {
                         if (_InfoBubbleClose)
                         {
-                            ImgOnNewLine += "    infowindow??.close();\n";
-                            ImgOnNewLine += "    infowindow??.setContent(\"<div class=AEGMinfobubble style='" + popupsizex + " overflow:auto'>\" + tip + \"</div>\");\n";
+                            mapScript += "    infowindow??.close();\n";
+                            mapScript += "    infowindow??.setContent(\"<div class=AEGMinfobubble style='" + popupsizex + " overflow:auto'>\" + tip + \"</div>\");\n";
                         }
                         else
-                            ImgOnNewLine += "    var infowindow?? = new google.maps.InfoWindow( { content:\"<div class=AEGMinfobubble style='" + popupsizex + " overflow:auto'>\" + tip + \"</div>\",maxWidth:" + popupsizey + disHide + "});\n";
-                        ImgOnNewLine += "    infowindow??.open(gmMap??, marker??);\n";
+                            mapScript += "    var infowindow?? = new google.maps.InfoWindow( { content:\"<div class=AEGMinfobubble style='" + popupsizex + " overflow:auto'>\" + tip + \"</div>\",maxWidth:" + popupsizey + disHide + "});\n";
+                        mapScript += "    infowindow??.open(gmMap??, marker??);\n";
                     }
                     if (!string.IsNullOrEmpty(_InfoBoxColumn) && (_InfoBoxHeight > 0))
-                        ImgOnNewLine += "    " + boxID + ".innerHTML = Tex??[i];\n";
-                    ImgOnNewLine += "    });\n";
+                        mapScript += "    " + boxID + ".innerHTML = Tex??[i];\n";
+                    mapScript += "    });\n";
                     if (!string.IsNullOrEmpty(rightClick))
                     {
-                        ImgOnNewLine += "    google.maps.event.addListener(marker??, 'rightclick', function() {\n";
-                        ImgOnNewLine += "    var infowindowRight?? = new google.maps.InfoWindow( { content:\"<div class=AEGMinfobubble style='" + popupsizex + " overflow:auto'>\" + rip + \"</div>\",maxWidth:" + popupsizey + disHide + "});\n";
-                        ImgOnNewLine += "    infowindowRight??.open(gmMap??, marker??);\n";
-                        ImgOnNewLine += "    });\n";
+                        mapScript += "    google.maps.event.addListener(marker??, 'rightclick', function() {\n";
+                        mapScript += "    var infowindowRight?? = new google.maps.InfoWindow( { content:\"<div class=AEGMinfobubble style='" + popupsizex + " overflow:auto'>\" + rip + \"</div>\",maxWidth:" + popupsizey + disHide + "});\n";
+                        mapScript += "    infowindowRight??.open(gmMap??, marker??);\n";
+                        mapScript += "    });\n";
                     }
-                    ImgOnNewLine += "    return marker??;\n";
-                    ImgOnNewLine += "  }\n";
+                    mapScript += "    return marker??;\n";
+                    mapScript += "  }\n";
                     string mapType = "";
                     switch (_MapType)
                     {
@@ -2224,36 +2224,36 @@ namespace AEGeoMapperWebpart
                     }
                     if (filterZoom)
                         cZoom = zoomCenterFilter;
-                    ImgOnNewLine += "  var latlng = new google.maps.LatLng(" + centerLat.ToString().Replace(",", ".") + "," + centerLon.ToString().Replace(",", ".") + ");\n";
+                    mapScript += "  var latlng = new google.maps.LatLng(" + centerLat.ToString().Replace(",", ".") + "," + centerLon.ToString().Replace(",", ".") + ");\n";
                     string mstyles = "";
                     if (!string.IsNullOrEmpty(mapStyles))
                         mstyles = ", styles:" + mapStyles;
-                    ImgOnNewLine += "  var myOptions = { draggable: " + (_Interactive ? "true" : "false") + ", disableDefaultUI: " + (_Interactive ? "false" : "true") + ", scrollwheel: " + (_Interactive ? "true" : "false") + ", zoom: " + cZoom + ", center: latlng, mapTypeId: google.maps.MapTypeId." + mapType + mstyles + "};\n";
-                    ImgOnNewLine += "  gmMap?? = new google.maps.Map(document.getElementById('" + mapID + "'), myOptions);\n";
-                    if (autoZoom) ImgOnNewLine += "  var bounds = new google.maps.LatLngBounds();\n";
+                    mapScript += "  var myOptions = { draggable: " + (_Interactive ? "true" : "false") + ", disableDefaultUI: " + (_Interactive ? "false" : "true") + ", scrollwheel: " + (_Interactive ? "true" : "false") + ", zoom: " + cZoom + ", center: latlng, mapTypeId: google.maps.MapTypeId." + mapType + mstyles + "};\n";
+                    mapScript += "  gmMap?? = new google.maps.Map(document.getElementById('" + mapID + "'), myOptions);\n";
+                    if (autoZoom) mapScript += "  var bounds = new google.maps.LatLngBounds();\n";
                     if (filterZoom)
-                        ImgOnNewLine += "  codeAddress??('" + HttpUtility.JavaScriptStringEncode(tbox[centerFilter].Text) + "');\n";
+                        mapScript += "  codeAddress??('" + HttpUtility.JavaScriptStringEncode(tbox[centerFilter].Text) + "');\n";
                     if (string.IsNullOrEmpty(_IconDirectory))
                         PixPath = "https://maps.google.com/mapfiles/ms/micons";
                     else
                         PixPath = _IconDirectory;
                     bool addLine = !string.IsNullOrEmpty(connectFromTo);
                     if ((addLine) || (hasRoute))
-                        ImgOnNewLine += "  var arrow = {path: google.maps.SymbolPath.FORWARD_CLOSED_ARROW};\n";
+                        mapScript += "  var arrow = {path: google.maps.SymbolPath.FORWARD_CLOSED_ARROW};\n";
                     for (int n = 0; n < addedPoints; n++)
                     {
                         if (trace) dmp += "<br>Adding marker " + n;
-                        ImgOnNewLine += "\n  var point = new google.maps.LatLng(" + LatArray[n].ToString().Replace(",", ".") + "," + LonArray[n].ToString().Replace(",", ".") + ");\n";
-                        if (autoZoom) ImgOnNewLine += "  bounds.extend(point);\n";
+                        mapScript += "\n  var point = new google.maps.LatLng(" + LatArray[n].ToString().Replace(",", ".") + "," + LonArray[n].ToString().Replace(",", ".") + ");\n";
+                        if (autoZoom) mapScript += "  bounds.extend(point);\n";
                         if (trace) dmp += "<br>TipArray=" + TipArray.Count;
-                        ImgOnNewLine += "  var s = \"" + TipArray[n] + "\";\n";
+                        mapScript += "  var s = \"" + TipArray[n] + "\";\n";
                         if (trace) dmp += "<br>ToeArray=" + ToolTipArray.Count;
-                        ImgOnNewLine += "  var t = \"" + ToolTipArray[n] + "\";\n";
+                        mapScript += "  var t = \"" + ToolTipArray[n] + "\";\n";
                         if (!string.IsNullOrEmpty(rightClick))
-                            ImgOnNewLine += "  var r = \"" + RtArray[n] + "\";\n";
+                            mapScript += "  var r = \"" + RtArray[n] + "\";\n";
                         else
-                            ImgOnNewLine += "  var r = '';\n";
-                        ImgOnNewLine += "  var i = " + n + ";\n";
+                            mapScript += "  var r = '';\n";
+                        mapScript += "  var i = " + n + ";\n";
                         string PixString = "";
                         if (trace) dmp += "<br>PinArray=" + PixArray.Count;
                         if ((!string.IsNullOrEmpty(_IconColumn)) || (String.Compare(_IconType, "red", true) != 0) && (!string.IsNullOrEmpty(_IconType)))
@@ -2261,32 +2261,32 @@ namespace AEGeoMapperWebpart
                         if (isMarkerField)
                         {
                             if (trace) dmp += "<br>MrkArray=" + MrkArray.Count;
-                            ImgOnNewLine += "  var marker?? = createMarker??(s,i,{ map: gmMap??, position: point, " + PixString + " labelContent: '" + MrkArray[n] + "',labelAnchor: new google.maps.Point(22, 0),labelClass: 'AEGMlabels',labelStyle: {" + pstyle + "}},r);\n";
+                            mapScript += "  var marker?? = createMarker??(s,i,{ map: gmMap??, position: point, " + PixString + " labelContent: '" + MrkArray[n] + "',labelAnchor: new google.maps.Point(22, 0),labelClass: 'AEGMlabels',labelStyle: {" + pstyle + "}},r);\n";
                         }
                         else
-                            ImgOnNewLine += "  var marker?? = createMarker??(s,i,{ map: gmMap??, position: point, " + PixString + " title: t },r);\n";
+                            mapScript += "  var marker?? = createMarker??(s,i,{ map: gmMap??, position: point, " + PixString + " title: t },r);\n";
                         if ((MapItems == 1) && (n == 0))
                         {
                             if (_InfoBubbleClose)
-                                ImgOnNewLine += "  infowindow??.setContent( \"<div class=AEGMinfobubble style='" + popupsizex + " overflow:auto'>\" + s + \"<br><br><br></div>\");\n";
+                                mapScript += "  infowindow??.setContent( \"<div class=AEGMinfobubble style='" + popupsizex + " overflow:auto'>\" + s + \"<br><br><br></div>\");\n";
                             else
-                                ImgOnNewLine += "  var infowindow?? = new google.maps.InfoWindow({content: \"<div class=AEGMinfobubble style='" + popupsizex + " overflow:auto'>\" + s + \"</div>\",maxWidth:" + popupsizey + disHide + "});\n";
-                            ImgOnNewLine += "  infowindow??.open(gmMap??, marker??);\n";
+                                mapScript += "  var infowindow?? = new google.maps.InfoWindow({content: \"<div class=AEGMinfobubble style='" + popupsizex + " overflow:auto'>\" + s + \"</div>\",maxWidth:" + popupsizey + disHide + "});\n";
+                            mapScript += "  infowindow??.open(gmMap??, marker??);\n";
                         }
                         if ((addLine) && (n % 2 == 0) && (n + 1 < addedPoints)) // draw line from point to point
                         {
-                            ImgOnNewLine += "    var flightPlanCoordinates = [\n";
-                            ImgOnNewLine += "      new google.maps.LatLng(" + LatArray[n].ToString().Replace(",", ".") + "," + LonArray[n].ToString().Replace(",", ".") + "),\n";
-                            ImgOnNewLine += "      new google.maps.LatLng(" + LatArray[n + 1].ToString().Replace(",", ".") + "," + LonArray[n + 1].ToString().Replace(",", ".") + ")\n";
-                            ImgOnNewLine += "    ];\n";
-                            ImgOnNewLine += "    var flightPath = new google.maps.Polyline({\n";
-                            ImgOnNewLine += "      path: flightPlanCoordinates,\n";
-                            ImgOnNewLine += "      strokeColor: '#000000',\n";
-                            ImgOnNewLine += "      strokeOpacity: 1.0,\n";
-                            ImgOnNewLine += "      strokeWeight: 2,\n";
-                            ImgOnNewLine += "      icons: [{icon: arrow, offset: '100%'}]\n";
-                            ImgOnNewLine += "    });\n";
-                            ImgOnNewLine += "    flightPath.setMap(gmMap??);\n";
+                            mapScript += "    var flightPlanCoordinates = [\n";
+                            mapScript += "      new google.maps.LatLng(" + LatArray[n].ToString().Replace(",", ".") + "," + LonArray[n].ToString().Replace(",", ".") + "),\n";
+                            mapScript += "      new google.maps.LatLng(" + LatArray[n + 1].ToString().Replace(",", ".") + "," + LonArray[n + 1].ToString().Replace(",", ".") + ")\n";
+                            mapScript += "    ];\n";
+                            mapScript += "    var flightPath = new google.maps.Polyline({\n";
+                            mapScript += "      path: flightPlanCoordinates,\n";
+                            mapScript += "      strokeColor: '#000000',\n";
+                            mapScript += "      strokeOpacity: 1.0,\n";
+                            mapScript += "      strokeWeight: 2,\n";
+                            mapScript += "      icons: [{icon: arrow, offset: '100%'}]\n";
+                            mapScript += "    });\n";
+                            mapScript += "    flightPath.setMap(gmMap??);\n";
                         }
                     }
                     if (hasRoute) // show route
@@ -2295,21 +2295,21 @@ namespace AEGeoMapperWebpart
                         {
                             string[] v = routeArray[i2].ToString().Split('|');
                             string[] v2 = routeArray[i2 + 1].ToString().Split('|');
-                            ImgOnNewLine += "    var routeCoordinates = [\n";
-                            ImgOnNewLine += "      new google.maps.LatLng(" + v[1].Replace(",", ".") + "," + v[2].Replace(",", ".") + "),\n";
-                            ImgOnNewLine += "      new google.maps.LatLng(" + v2[1].Replace(",", ".") + "," + v2[2].Replace(",", ".") + ")\n";
-                            ImgOnNewLine += "    ];\n";
-                            ImgOnNewLine += "    var routePath = new google.maps.Polyline({\n";
-                            ImgOnNewLine += "      path: routeCoordinates,\n";
-                            ImgOnNewLine += "      strokeColor: '#000000',\n";
-                            ImgOnNewLine += "      strokeOpacity: 1.0,\n";
-                            ImgOnNewLine += "      strokeWeight: 2,\n";
-                            ImgOnNewLine += "      icons: [{icon: arrow, offset: '100%'}]\n";
-                            ImgOnNewLine += "    });\n";
-                            ImgOnNewLine += "    routePath.setMap(gmMap??);\n\n";
+                            mapScript += "    var routeCoordinates = [\n";
+                            mapScript += "      new google.maps.LatLng(" + v[1].Replace(",", ".") + "," + v[2].Replace(",", ".") + "),\n";
+                            mapScript += "      new google.maps.LatLng(" + v2[1].Replace(",", ".") + "," + v2[2].Replace(",", ".") + ")\n";
+                            mapScript += "    ];\n";
+                            mapScript += "    var routePath = new google.maps.Polyline({\n";
+                            mapScript += "      path: routeCoordinates,\n";
+                            mapScript += "      strokeColor: '#000000',\n";
+                            mapScript += "      strokeOpacity: 1.0,\n";
+                            mapScript += "      strokeWeight: 2,\n";
+                            mapScript += "      icons: [{icon: arrow, offset: '100%'}]\n";
+                            mapScript += "    });\n";
+                            mapScript += "    routePath.setMap(gmMap??);\n\n";
                         }
                     }
-                    if (autoZoom) ImgOnNewLine += "  gmMap??.fitBounds (bounds);\n";
+                    if (autoZoom) mapScript += "  gmMap??.fitBounds (bounds);\n";
                     if (!string.IsNullOrEmpty(kmlOverlay))
                     {
                         string[] kmls = kmlOverlay.Split(';');
@@ -2317,43 +2317,43 @@ namespace AEGeoMapperWebpart
                         {
                             if (!kmls[i].StartsWith("http"))
                                 kmls[i] = "http://" + HttpContext.Current.Request.ServerVariables["HTTP_HOST"] + "/" + kmls[i];
-                            ImgOnNewLine += "  var kmlLayer" + i + " = new google.maps.KmlLayer('" + kmls[i] + "');\n";
-                            ImgOnNewLine += "  kmlLayer" + i + ".setMap(gmMap??);\n";
+                            mapScript += "  var kmlLayer" + i + " = new google.maps.KmlLayer('" + kmls[i] + "');\n";
+                            mapScript += "  kmlLayer" + i + ".setMap(gmMap??);\n";
                         }
                         if (kmls.Length > 1)
                         {
                             if (trace) dmp += "<li>Multiple KML's: centering to " + centerLat + "|" + centerLon;
-                            ImgOnNewLine += "  google.maps.event.addListener(kmlLayer" + (kmls.Length - 1) + ", 'status_changed', function () {\n";
-                            ImgOnNewLine += "    google.maps.event.addListenerOnce(gmMap??, 'zoom_changed', function () {\n";
-                            ImgOnNewLine += "      gmMap??.setZoom(" + cZoom + ");\n";
-                            ImgOnNewLine += "      gmMap??.setCenter(new google.maps.LatLng(" + centerLat.ToString().Replace(",", ".") + "," + centerLon.ToString().Replace(",", ".") + "));\n";
-                            ImgOnNewLine += "    });\n";
-                            ImgOnNewLine += "  });\n";
+                            mapScript += "  google.maps.event.addListener(kmlLayer" + (kmls.Length - 1) + ", 'status_changed', function () {\n";
+                            mapScript += "    google.maps.event.addListenerOnce(gmMap??, 'zoom_changed', function () {\n";
+                            mapScript += "      gmMap??.setZoom(" + cZoom + ");\n";
+                            mapScript += "      gmMap??.setCenter(new google.maps.LatLng(" + centerLat.ToString().Replace(",", ".") + "," + centerLon.ToString().Replace(",", ".") + "));\n";
+                            mapScript += "    });\n";
+                            mapScript += "  });\n";
                         }
                     }
                     if (_FullScreen)
-                        ImgOnNewLine += "gmMap??.controls[google.maps.ControlPosition.TOP_RIGHT].push(FullScreenControl(gmMap??));\n";
+                        mapScript += "gmMap??.controls[google.maps.ControlPosition.TOP_RIGHT].push(FullScreenControl(gmMap??));\n";
 
                     // Javascript ******
                     if (!string.IsNullOrEmpty(javaScript))
-                        ImgOnNewLine += javaScript;
-                    ImgOnNewLine += "}\n";
+                        mapScript += javaScript;
+                    mapScript += "}\n";
                     if (!string.IsNullOrEmpty(printButton))
                     {
-                        ImgOnNewLine += "function gmapPrint() {\n";
-                        ImgOnNewLine += "    var content = window.document.getElementById('??');\n";
-                        ImgOnNewLine += "    var printWindow = window.open('','PrintWebPart','toolbar,width=800,height=600,scrollbars,resizable,menubar');\n";
-                        ImgOnNewLine += "    printWindow.document.open();\n";
-                        ImgOnNewLine += "    printWindow.document.write(content.innerHTML);\n";
-                        ImgOnNewLine += "    printWindow.document.close();\n";
-                        ImgOnNewLine += "    printWindow.focus();\n";
-                        ImgOnNewLine += "    printWindow.print();\n";
-                        ImgOnNewLine += "}\n";
+                        mapScript += "function gmapPrint() {\n";
+                        mapScript += "    var content = window.document.getElementById('??');\n";
+                        mapScript += "    var printWindow = window.open('','PrintWebPart','toolbar,width=800,height=600,scrollbars,resizable,menubar');\n";
+                        mapScript += "    printWindow.document.open();\n";
+                        mapScript += "    printWindow.document.write(content.innerHTML);\n";
+                        mapScript += "    printWindow.document.close();\n";
+                        mapScript += "    printWindow.focus();\n";
+                        mapScript += "    printWindow.print();\n";
+                        mapScript += "}\n";
                     }
 
-                    ImgOnNewLine += "</script>\n";
-                    ImgOnNewLine = ImgOnNewLine.Replace("??", mapID);
-                    lit += ImgOnNewLine;
+                    mapScript += "</script>\n";
+                    mapScript = mapScript.Replace("??", mapID);
+                    lit += mapScript;
                     if (!this.Page.ClientScript.IsStartupScriptRegistered("GeoMapperInit" + mapID))
                         this.Page.ClientScript.RegisterStartupScript(typeof(string), "GeoMapperInit" + mapID, "GeoMapperInitialize" + mapID + "();", true);
 
