@@ -1660,7 +1660,7 @@ namespace AEGeoMapperWebpart
                                                                     for (int nc = 0; nc < em2.Length; nc++)
                                                                         em3 += (char)(em2[nc] - 1);
                                                                     em2 = em2.Replace("@", "&#64;");
-                                                                    em2 = em2.Replace(".", "&shy;<SPAN style='marble-left:100px'>&#46;</SPAN>");
+                                                                    em2 = em2.Replace(".", "&shy;<SPAN style='margin-left:100px'>&#46;</SPAN>");
                                                                     fVal = fVal.Substring(0, lk) + "<a href='javascript:AEdoMail(\"" + em3 + "\");'>" + em2 + "</a>" + fVal.Substring(lk2 + 1);
                                                                 }
                                                                 else
