@@ -1039,6 +1039,8 @@ namespace AEGeoMapperWebpart
                         }
                         ToolTipArray.Add("");
                         PixArray.Add(tIconType);
+                        MrkArray.Add("");
+                        RtArray.Add("");
                         if ((infoBoxText == "") && (tColumn != infoBoxColumn))
                             infoBoxText = tColumn;
                         addedPoints = 1;

@@ -31,5 +31,8 @@ public class ConnectionTests(Site site)
         Assert.StartsWith("Home,", Map.Bubbles(page)[0]);
         Assert.Contains("infowindowAEGMapperCanv1.open(gmMapAEGMapperCanv1, markerAEGMapperCanv1);\n", page);
         Assert.Empty(Map.Markers(site.Get("/?list=&Title=Nowhere&Latitude=&Longitude=3.42")));
+        page = site.Get("/?Title=Vichy&Latitude=46.12&Longitude=3.42");
+        Assert.Equal(new[] { "46.12,3.42", "48.8584,2.2945", "48.8606,2.3376", "48.86,2.3266", "48.8462,2.3372", "48.853,2.3499" }, Map.Markers(page));
+        Assert.DoesNotContain("Map Error", page);
     }
 }
